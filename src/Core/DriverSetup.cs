@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+
+namespace PCLimpo.Core
+{
+    /// <summary>
+    /// Ativa a leitura de temperatura de placa-mãe, velocidade dos fans e da RAM.
+    /// O LibreHardwareMonitor só consegue ler esses sensores através do PawnIO, um
+    /// driver assinado. Em vez de mandar baixar e instalar na mão, o PCLimpo instala
+    /// de forma supervisionada — com o aviso do Windows.
+    /// </summary>
+    public static class DriverSetup
+    {
+        public const string PaginaOficial = "https://pawnio.eu/";
+        public const string EnderecoDoInstalador =
+            "https://github.com/namazso/PawnIO.Setup/releases/latest/download/PawnIO_setup.exe";
+        public const string PacoteNoWinget = "namazso.PawnIO";
+
+        public enum Resultado { Instalado, SemAdministrador, NaoTerminou, Falhou }
+
+        /// <summary>Caminho do winget deste Windows, ou null se não for encontrado.</summary>
+        public static string Winget()
+        {
+            try
+            {
+                var apps = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData)
+                    + @"\Microsoft\WindowsApps\winget.exe";
+                if (File.Exists(apps)) return apps;
+                var windowsApps = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\WindowsApps";
+                if (Directory.Exists(windowsApps))
+                {
+                    var winget = (from d in Directory.GetDirectories(windowsApps, "Microsoft.DesktopAppInstaller_*")
+                                  orderby d descending select Path.Combine(d, "winget.exe")).FirstOrDefault(File.Exists);
+                    if (winget != null) return winget;
+                }
+            }
+            catch { }
+            return null;
+        }
+
+        public static Resultado Instalar(out string detalhe)
+        {
+            detalhe = "";
+            if (!SystemInfo.IsAdmin) return Resultado.SemAdministrador;
+            if (CoreDireto.DriverInstalado()) { detalhe = "já estava instalado"; return Resultado.Instalado; }
+
+            var win = Winget();
+            if (win != null)
+            {
+                // silencioso: aceita os acordos dos pacotes por estes flags, nao por pergunta.
+                detalhe = "winget";
+                if (Rodar(win, "install -e --id namazso.PawnIO --accept-package-agreements --accept-source-agreements --disable-interactivity", 300)
+                    && Conferir()) return Resultado.Instalado;
+            }
+
+            var exe = Baixar();
+            if (exe == null) { detalhe = "não deu para baixar o instalador"; return Resultado.Falhou; }
+
+            // o instalador oficial roda com a janela dele e o Windows faz a pergunta de
+            // administrador. Nao tem "sim" do PCLimpo por cima, de proposito.
+            detalhe = "instalador oficial";
+            if (!Rodar(exe, "", 900)) return Resultado.NaoTerminou;
+            try { File.Delete(exe); } catch { }
+            if (!Conferir()) return Resultado.NaoTerminou;
+            return Resultado.Instalado;
+        }
+
+        private static bool Conferir()
+        {
+            // o servico leva alguns instantes depois do instalador terminar
+            for (var i = 0; i < 10; i++)
+            {
+                if (CoreDireto.DriverInstalado()) return true;
+                Thread.Sleep(600);
+            }
+            return false;
+        }
+
+        private static bool Rodar(string programa, string argumentos, int segundos)
+        {
+            try
+            {
+                var p = new ProcessStartInfo(programa, argumentos);
+                p.UseShellExecute = string.IsNullOrEmpty(argumentos);
+                p.CreateNoWindow = !string.IsNullOrEmpty(argumentos);
+                p.WindowStyle = ProcessWindowStyle.Hidden;
+                using (var processo = Process.Start(p))
+                {
+                    if (processo == null) return false;
+                    if (!processo.WaitForExit(segundos * 1000)) return false;
+                    return processo.ExitCode == 0;
+                }
+            }
+            catch { return false; }
+        }
+
+        private static string Baixar()
+        {
+            try
+            {
+                // so o binario oficial, da release do projeto no GitHub, e so por https
+                var onde = new Uri(EnderecoDoInstalador);
+                if (onde.Scheme != Uri.UriSchemeHttps || onde.Host != "github.com") return null;
+                var destino = Path.Combine(Path.GetTempPath(), "PawnIO_setup.exe");
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                using (var baixar = new WebClient()) baixar.DownloadFile(onde, destino);
+                var arquivo = new FileInfo(destino);
+                return arquivo.Exists && arquivo.Length > 200 * 1024 ? destino : null;
+            }
+            catch { return null; }
+        }
+    }
+}
