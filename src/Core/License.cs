@@ -176,7 +176,7 @@ namespace PCLimpo.Core
         {
             var key = Normalize(raw);
             if (!key.StartsWith(Prefix, StringComparison.Ordinal))
-                return key.StartsWith("MACLIMPO-") ? "Esta é uma licença do MacLimpo (Mac). O PCLimpo precisa de uma licença própria." : "Licença inválida. Confira se copiou inteira.";
+                return key.StartsWith("MACLIMPO-") ? "Esta é uma licença do MacLimpo. O PCLimpo precisa de uma licença própria." : "Licença inválida. Confira se copiou inteira.";
             try
             {
                 var parts = key.Substring(Prefix.Length).Split('.');

@@ -31,7 +31,7 @@ namespace PCLimpo.Views
         readonly TextBlock _detailName = Ui.Label("Selecione um programa", 18, FontWeights.SemiBold);
         readonly TextBlock _detailInfo = Ui.Label("Escolha um programa à esquerda para ver o que ele deixou no PC.", 12, null, "TextSecondaryBrush");
         readonly TextBlock _detailPath = Ui.Label("", 11, null, "TextTertiaryBrush");
-        readonly TextBlock _warning = Ui.Label("", 12, FontWeights.SemiBold, "OrangeBrush", allowWrap: true);
+        readonly TextBlock _warning = Ui.Label("", 12, FontWeights.SemiBold, "OrangeBrush", wrap: true);
         readonly Button _registry;
         readonly TextBlock _status = Ui.Label("", 12, null, "TextSecondaryBrush");
         readonly ProgressBar _progress = new ProgressBar { IsIndeterminate = true, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 4) };

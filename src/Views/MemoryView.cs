@@ -26,12 +26,12 @@ public class MemoryView : DockPanel
         ("Livre", () => Theme.Gray, "Memória sem uso."),
     ];
 
-    readonly TextBlock _big = Ui.Label("—", 40, FontWeights.SemiBold, s: "TextBrush");
+    readonly TextBlock _big = Ui.Label("—", 40, FontWeights.SemiBold, brush: "TextBrush");
     readonly Pill _pressure = new("Lendo…", Theme.Gray);
-    readonly TextBlock _detail = Ui.Label("", 12, s: "TextSecondaryBrush");
-    readonly TextBlock _advice = Ui.Label("", 12, s: "TextSecondaryBrush");
-    readonly TextBlock _commit = Ui.Label("", 12, s: "TextSecondaryBrush");
-    readonly TextBlock _swap = Ui.Label("", 12, s: "TextSecondaryBrush");
+    readonly TextBlock _detail = Ui.Label("", 12, brush: "TextSecondaryBrush");
+    readonly TextBlock _advice = Ui.Label("", 12, brush: "TextSecondaryBrush");
+    readonly TextBlock _commit = Ui.Label("", 12, brush: "TextSecondaryBrush");
+    readonly TextBlock _swap = Ui.Label("", 12, brush: "TextSecondaryBrush");
     readonly UsageBar _bar = new() { Height = 16, Margin = new Thickness(0, 10, 0, 6) };
     /// <summary>
     /// One slot per entry in Segments, in the same order; Update fills them by index, so reordering
@@ -48,7 +48,7 @@ public class MemoryView : DockPanel
     readonly ListBox _list = Ui.List("ConsumerTemplate");
     readonly RadioButton _byApp = new() { Content = Localization.T("Por app"), IsChecked = true, GroupName = "memmode", Margin = new Thickness(12, 0, 0, 0) };
     readonly RadioButton _byProcess = new() { Content = Localization.T("Por processo"), GroupName = "memmode", Margin = new Thickness(10, 0, 0, 0) };
-    readonly TextBlock _listStatus = Ui.Label("", 11, s: "TextTertiaryBrush");
+    readonly TextBlock _listStatus = Ui.Label("", 11, brush: "TextTertiaryBrush");
     readonly Button _quit;
     readonly Button _free;
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(3) };
@@ -58,15 +58,15 @@ public class MemoryView : DockPanel
     public MemoryView()
     {
         var top = Ui.V(
-            Ui.Label("Memória em uso", 13, FontWeights.SemiBold, s: "TextSecondaryBrush"),
+            Ui.Label("Memória em uso", 13, FontWeights.SemiBold, brush: "TextSecondaryBrush"),
             Ui.H(_big, _pressure),
             _detail,
             Ui.M(_advice, t: 2));
         var side = Ui.V(
             _swap,
             _commit,
-            Ui.Label("Em uso = mesma conta do Gerenciador de Tarefas.", 11, s: "TextTertiaryBrush"),
-            Ui.Label("Em espera não conta: o Windows libera sozinho.", 11, s: "TextTertiaryBrush"));
+            Ui.Label("Em uso = mesma conta do Gerenciador de Tarefas.", 11, brush: "TextTertiaryBrush"),
+            Ui.Label("Em espera não conta: o Windows libera sozinho.", 11, brush: "TextTertiaryBrush"));
         foreach (FrameworkElement f in side.Children)
             f.HorizontalAlignment = HorizontalAlignment.Right;
         var header = new DockPanel();
@@ -78,8 +78,8 @@ public class MemoryView : DockPanel
         for (var i = 0; i < Segments.Length; i++)
         {
             var dot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Segments[i].Item2(), Margin = new(0, 0, 6, 0) };
-            _legendValues[i] = Ui.Label("—", 12, FontWeights.SemiBold, s: "TextBrush");
-            var item = Ui.H(dot, Ui.V(Ui.Label(Segments[i].Item1, 11, s: "TextSecondaryBrush"), _legendValues[i]));
+            _legendValues[i] = Ui.Label("—", 12, FontWeights.SemiBold, brush: "TextBrush");
+            var item = Ui.H(dot, Ui.V(Ui.Label(Segments[i].Item1, 11, brush: "TextSecondaryBrush"), _legendValues[i]));
             item.Margin = new(0, 0, 22, 0);
             item.ToolTip = Localization.T(Segments[i].Item3);
             legend.Children.Add(item);
@@ -100,7 +100,7 @@ public class MemoryView : DockPanel
         _byApp.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         _byProcess.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         var listHead = Ui.Row(
-            [Ui.Label("Maiores consumidores", 13, FontWeights.SemiBold, s: "TextBrush"),
+            [Ui.Label("Maiores consumidores", 13, FontWeights.SemiBold, brush: "TextBrush"),
              _byApp, _byProcess,
              Ui.M(_listStatus, l: 12)],
             [_quit, _free]);
