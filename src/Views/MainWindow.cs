@@ -34,6 +34,7 @@ namespace PCLimpo.Views
                 ("Resíduos órfãos", new OrphansView()),
                 ("Limpar", new CleaningView()),
                 ("Memória", new MemoryView()),
+                ("Temperatura", new TemperatureView()),
             })
             {
                 var button = Ui.Button(name, (_, _) => ShowPage(page));
@@ -64,7 +65,12 @@ namespace PCLimpo.Views
                 if (await Revogacao.ConferirAsync())
                     Dialog.Show(this, "Licença desativada", "A compra desta licença foi reembolsada ou contestada no cartão, então ela foi desativada neste computador. O app continua funcionando na versão grátis. Para voltar à versão completa, compre uma nova licença.");
             };
-            Closed += (_, _) => Licensing.Changed -= changed;
+            Closed += (_, _) =>
+            {
+                Licensing.Changed -= changed;
+                // Every held program gets its priority back, so none stays held after the app.
+                HeatGuard.ReleaseAll();
+            };
         }
 
         private void ShowPage(UIElement page)
