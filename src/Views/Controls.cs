@@ -19,6 +19,8 @@ namespace PCLimpo.Views
 
         public DropDown()
         {
+            HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            VerticalContentAlignment = VerticalAlignment.Center;
             Content = _box;
             _box.ItemsSource = _items;
             _box.SelectionChanged += (_, _) => SelectionChanged?.Invoke();

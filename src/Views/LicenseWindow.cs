@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using PCLimpo.Core;
 
 namespace PCLimpo.Views
@@ -17,14 +16,7 @@ namespace PCLimpo.Views
         private LicenseWindow(string feature)
         {
             Title = Localization.T("Licença do PCLimpo");
-            Width = 540;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-            ShowInTaskbar = false;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI");
-            SetResourceReference(BackgroundProperty, "BgBrush");
-            SourceInitialized += (_, _) => Ui.DarkTitleBar(this);
+            Dialog.Prepare(this, 540);
             var lic = Licensing.Current;
             Content = Ui.M(lic != null ? Licensed(lic) : Offer(feature), 24, 20, 24, 20);
         }
@@ -43,13 +35,7 @@ namespace PCLimpo.Views
         /// <summary>The main window's licence button: the offer, or the licence in force.</summary>
         public static void Open(Window owner) => ShowFor(null, owner);
 
-        private static void ShowFor(string feature, Window owner)
-        {
-            var w = new LicenseWindow(feature);
-            if (owner != null && owner.IsLoaded) w.Owner = owner;
-            else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            w.ShowDialog();
-        }
+        private static void ShowFor(string feature, Window owner) => Dialog.ShowOver(new LicenseWindow(feature), owner);
 
         private StackPanel Offer(string feature)
         {
