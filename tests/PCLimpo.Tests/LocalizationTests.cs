@@ -6,7 +6,8 @@ namespace PCLimpo.Tests
 {
     public class LocalizationTests
     {
-        static void In(string culture, System.Action test)
+        /// <summary>Runs the test with this thread's UI and format culture set, then puts them back.</summary>
+        internal static void In(string culture, System.Action test)
         {
             var (ui, format) = (CultureInfo.CurrentUICulture, CultureInfo.CurrentCulture);
             CultureInfo.CurrentUICulture = CultureInfo.CurrentCulture = new CultureInfo(culture);

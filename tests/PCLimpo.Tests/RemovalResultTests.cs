@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using PCLimpo.Core;
 using Xunit;
@@ -10,9 +9,7 @@ namespace PCLimpo.Tests
         [Fact]
         public void FailureLines_pair_each_file_with_its_own_translated_reason()
         {
-            var culture = CultureInfo.CurrentUICulture;
-            CultureInfo.CurrentUICulture = new CultureInfo("en-US");
-            try
+            LocalizationTests.In("en-US", () =>
             {
                 var r = new RemovalResult();
                 r.Fail(@"C:\data\one.txt", "Sem permissão");
@@ -21,8 +18,7 @@ namespace PCLimpo.Tests
 
                 Assert.Equal(new[] { "• one.txt — No permission", "• two — Drive without a Recycle Bin" }, r.FailureLines(2).ToArray());
                 Assert.Equal(3, r.FailureLines(10).Count());
-            }
-            finally { CultureInfo.CurrentUICulture = culture; }
+            });
         }
     }
 }
