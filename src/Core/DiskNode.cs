@@ -16,7 +16,7 @@ namespace PCLimpo.Core
         public long LooseBytes, LooseCount;
         /// <summary>Children past DiskScanner.MaxChildren, summed into one figure.</summary>
         public long OtherBytes, OtherCount;
-        /// <summary>Folders that could not be listed, here only.</summary>
+        /// <summary>Folders that could not be listed, here and under the children dropped from the map.</summary>
         public int Unreadable;
         /// <summary>A small folder whose children were dropped from the map.</summary>
         public bool Pruned;

@@ -99,17 +99,18 @@ namespace PCLimpo.Core
         }
 
         /// <summary>Fecha um nó já lido: poda as pastas pequenas, ordena os filhos do maior
-        /// para o menor e soma os que passam de MaxChildren em OtherBytes e OtherCount.</summary>
+        /// para o menor e soma os que passam de MaxChildren em OtherBytes e OtherCount. As pastas
+        /// ilegíveis dos filhos que saem da árvore passam para o Unreadable do nó.</summary>
         private static void Finish(DiskNode n)
         {
             if (n.Parent != null && n.Size < PruneBelow && (n.Children.Count > 0 || n.LooseCount > 0))
             {
-                n.Children = new List<DiskNode>(); n.Pruned = true; return;
+                n.Unreadable = n.UnreadableTotal; n.Children = new List<DiskNode>(); n.Pruned = true; return;
             }
             n.Children = n.Children.OrderByDescending(c => c.Size).ThenBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             if (n.Children.Count > MaxChildren)
             {
-                foreach (var c in n.Children.Skip(MaxChildren)) { n.OtherBytes += c.Size; n.OtherCount++; }
+                foreach (var c in n.Children.Skip(MaxChildren)) { n.OtherBytes += c.Size; n.OtherCount++; n.Unreadable += c.UnreadableTotal; }
                 n.Children.RemoveRange(MaxChildren, n.Children.Count - MaxChildren);
             }
         }

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
+using System.Management;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 
 namespace PCLimpo.Core
 {
@@ -14,8 +14,8 @@ namespace PCLimpo.Core
         private static readonly Lazy<string> _code = new Lazy<string>(Compute);
 
         /// <summary>
-        /// Derived from the Windows installation's MachineGuid, so it stays the same across runs and
-        /// reinstalls of the program; falls back to the computer's name where that can't be read.
+        /// Derived from the hardware's SMBIOS UUID, so it stays the same across runs, reinstalls of the
+        /// program and of Windows; falls back to the computer's name where that can't be read.
         /// </summary>
         public static string Code => _code.Value;
 
@@ -24,12 +24,13 @@ namespace PCLimpo.Core
             string identity = null;
             try
             {
-                using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                    Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default))
-                using (var k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
-                    identity = k?.GetValue("MachineGuid") as string;
+                using (var search = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct"))
+                    foreach (var o in search.Get())
+                        using (o) identity = o["UUID"] as string;
             }
             catch { }
+            // Boards that leave it unset give all zeros or all F's.
+            if (identity != null && (identity.All(c => c == '0' || c == '-') || identity.All(c => c == 'F' || c == 'f' || c == '-'))) identity = null;
             if (string.IsNullOrWhiteSpace(identity)) identity = Environment.MachineName;
             using (var sha = SHA256.Create())
             {

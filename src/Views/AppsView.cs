@@ -311,7 +311,7 @@ namespace PCLimpo.Views
             var running = app.RunningProcesses();
             if (running.Count > 0)
             {
-                var ask = Dialog.Show(window, T("{0} está aberto", app.Name), "Feche o programa antes de desinstalar (salve seu trabalho).", new[] { "Fechar o programa", "Cancelar" }, defaultButton: -1, cancelButton: 0) == 0;
+                var ask = Dialog.Show(window, T("{0} está aberto", app.Name), "Feche o programa antes de desinstalar (salve seu trabalho).", new[] { "Fechar o programa", "Cancelar" }, defaultButton: -1, cancelButton: 1) == 0;
                 if (!ask) return;
                 // The program is asked to close its main window first and is killed only if that
                 // request fails. Errors, such as a process that already exited, are ignored.
@@ -380,7 +380,7 @@ namespace PCLimpo.Views
             {
                 // Choosing Continue returns true, so only the leftover cleanup goes ahead without
                 // an uninstaller.
-                var go = Dialog.Show(window, "Não foi possível abrir o desinstalador", ex.Message + "\n\n" + T("Continuar só com a limpeza dos resíduos?"), new[] { "Continuar", "Cancelar" }, cancelButton: 0) == 0;
+                var go = Dialog.Show(window, "Não foi possível abrir o desinstalador", ex.Message + "\n\n" + T("Continuar só com a limpeza dos resíduos?"), new[] { "Continuar", "Cancelar" }, cancelButton: 1) == 0;
                 return go;
             }
 

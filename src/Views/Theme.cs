@@ -57,7 +57,8 @@ namespace PCLimpo.Views
             // Stock controls are light by default; these keep them readable on the dark windows.
             r[typeof(ListBox)] = StyleOf(typeof(ListBox),
                 (Control.BackgroundProperty, Surface), (Control.ForegroundProperty, Foreground),
-                (Control.BorderThicknessProperty, new Thickness(0)));
+                (Control.BorderThicknessProperty, new Thickness(0)),
+                (Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch)); // rows as wide as the headers above them
             r[typeof(TextBox)] = StyleOf(typeof(TextBox),
                 (Control.BackgroundProperty, Surface), (Control.ForegroundProperty, Foreground),
                 (TextBoxBase.CaretBrushProperty, Foreground), (Control.BorderBrushProperty, SurfaceHover),

@@ -66,8 +66,9 @@ namespace PCLimpo.Views
             r.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(r, Dock.Right);
             row.Children.Add(r);
-            var l = H(left);
-            l.VerticalAlignment = VerticalAlignment.Center;
+            // Docked left (the default), each item keeps its width and a trimming label gets what is left.
+            var l = new DockPanel { LastChildFill = false, VerticalAlignment = VerticalAlignment.Center };
+            foreach (var item in left) l.Children.Add(item);
             row.Children.Add(l);
             return row;
         }

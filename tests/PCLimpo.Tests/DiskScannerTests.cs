@@ -60,14 +60,36 @@ namespace PCLimpo.Tests
         public void Scan_never_prunes_the_top_and_folds_children_past_the_maximum()
         {
             for (int i = 0; i < DiskScanner.MaxChildren + 2; i++) File($"d{i:000}/f", i + 1);
+            var gone = Directory.CreateDirectory(Path.Combine(_root, "gone")).FullName;
 
-            var top = DiskScanner.Scan(_root);
+            // The first report comes once the top is listed: the folder then vanishes before it is read.
+            var top = DiskScanner.Scan(_root, progress: (_, _) => { if (Directory.Exists(gone)) Directory.Delete(gone); });
 
             Assert.False(top.Pruned);
             Assert.Equal(DiskScanner.MaxChildren, top.Children.Count);
-            Assert.Equal(2, top.OtherCount);
+            Assert.Equal(3, top.OtherCount);
             Assert.Equal(1 + 2, top.OtherBytes);
+            Assert.Equal(1, top.UnreadableTotal);
             Assert.Equal(DiskScanner.MaxChildren + 2, top.Children[0].Size);
+        }
+
+        [Fact]
+        public void Scan_counts_unreadable_folders_under_a_pruned_folder()
+        {
+            File(@"small/a.txt", 10);
+            var gone = Path.Combine(_root, "small", "gone");
+            Directory.CreateDirectory(gone);
+
+            // The folder vanishes after its parent is listed, so it can't be listed in turn. The first
+            // report waits out the 250 ms between reports, so the parent's listing is reported too.
+            var top = DiskScanner.Scan(_root, progress: (_, dir) =>
+            {
+                if (Path.GetFileName(dir) == "small") Directory.Delete(gone);
+                else Thread.Sleep(300);
+            });
+
+            Assert.True(Assert.Single(top.Children).Pruned);
+            Assert.Equal(1, top.UnreadableTotal);
         }
 
         [Fact]
