@@ -93,10 +93,10 @@ namespace PCLimpo.Views
             return card;
         }
 
-        /// <summary>A list whose rows use the template of that resource key, stretched to the full width.</summary>
+        /// <summary>A list whose rows use the template of that resource key (the theme's ListBox style stretches them).</summary>
         public static ListBox List(string templateKey)
         {
-            var list = new ListBox { HorizontalContentAlignment = HorizontalAlignment.Stretch };
+            var list = new ListBox();
             list.SetResourceReference(ItemsControl.ItemTemplateProperty, templateKey);
             ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
             return list;
