@@ -50,55 +50,60 @@ namespace PCLimpo.Core
                     if (key == null) return;
                     foreach (var sub in key.GetSubKeyNames())
                     {
-                        using (var k = key.OpenSubKey(sub))
+                        try
                         {
-                            if (k == null) continue;
-                            var name = (k.GetValue("DisplayName") as string)?.Trim();
-                            if (string.IsNullOrEmpty(name)) continue;
-
-                            // Pula atualizações, hotfixes e componentes de sistema
-                            if (k.GetValue("SystemComponent") is int sc && sc == 1) continue;
-                            // ParentKeyName marks an entry as belonging to another product, such
-                            // as an update, so it is not listed on its own.
-                            if (k.GetValue("ParentKeyName") != null) continue;
-                            var rt = k.GetValue("ReleaseType") as string ?? "";
-                            if (rt.IndexOf("update", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                rt.IndexOf("hotfix", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                            if (Regex.IsMatch(name, @"^(Security Update|Update for|Hotfix for)\b", RegexOptions.IgnoreCase)) continue;
-
-                            var uninstall = k.GetValue("UninstallString") as string;
-                            // entradas sem nada para desinstalar e sem local são ruído
-                            if (string.IsNullOrEmpty(uninstall) && string.IsNullOrEmpty(k.GetValue("InstallLocation") as string))
-                                continue;
-
-                            var app = new InstalledApp
+                            using (var k = key.OpenSubKey(sub))
                             {
-                                Name = name,
-                                Version = (k.GetValue("DisplayVersion") as string)?.Trim(),
-                                Publisher = (k.GetValue("Publisher") as string)?.Trim(),
-                                InstallLocation = CleanPath(k.GetValue("InstallLocation") as string),
-                                UninstallString = uninstall,
-                                QuietUninstallString = k.GetValue("QuietUninstallString") as string,
-                                DisplayIcon = k.GetValue("DisplayIcon") as string,
-                                RegistryKey = hiveName + "\\" + path + "\\" + sub,
-                                IsMsi = k.GetValue("WindowsInstaller") is int wi && wi == 1,
-                                PerUser = perUser
-                            };
-                            // EstimatedSize is stored in kilobytes; widening to long before
-                            // multiplying avoids int overflow, e.g. 3,000,000 KB becomes
-                            // 3,072,000,000 bytes.
-                            if (k.GetValue("EstimatedSize") is int kb && kb > 0)
-                                app.Size = kb * 1024L;
-                            // InstallDate is expected as yyyyMMdd, e.g. "20230115"; any other
-                            // format or a missing value leaves InstallDate unset.
-                            if (DateTime.TryParseExact(k.GetValue("InstallDate") as string, "yyyyMMdd", null,
-                                    System.Globalization.DateTimeStyles.None, out var d))
-                                app.InstallDate = d;
+                                if (k == null) continue;
+                                var name = (k.GetValue("DisplayName") as string)?.Trim();
+                                if (string.IsNullOrEmpty(name)) continue;
 
-                            if (string.IsNullOrEmpty(app.InstallLocation))
-                                app.InstallLocation = GuessLocation(app);
-                            apps.Add(app);
+                                // Pula atualizações, hotfixes e componentes de sistema
+                                if (k.GetValue("SystemComponent") is int sc && sc == 1) continue;
+                                // ParentKeyName marks an entry as belonging to another product, such
+                                // as an update, so it is not listed on its own.
+                                if (k.GetValue("ParentKeyName") != null) continue;
+                                var rt = k.GetValue("ReleaseType") as string ?? "";
+                                if (rt.IndexOf("update", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                    rt.IndexOf("hotfix", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                                if (Regex.IsMatch(name, @"^(Security Update|Update for|Hotfix for)\b", RegexOptions.IgnoreCase)) continue;
+
+                                var uninstall = k.GetValue("UninstallString") as string;
+                                // entradas sem nada para desinstalar e sem local são ruído
+                                if (string.IsNullOrEmpty(uninstall) && string.IsNullOrEmpty(k.GetValue("InstallLocation") as string))
+                                    continue;
+
+                                var app = new InstalledApp
+                                {
+                                    Name = name,
+                                    Version = (k.GetValue("DisplayVersion") as string)?.Trim(),
+                                    Publisher = (k.GetValue("Publisher") as string)?.Trim(),
+                                    InstallLocation = CleanPath(k.GetValue("InstallLocation") as string),
+                                    UninstallString = uninstall,
+                                    QuietUninstallString = k.GetValue("QuietUninstallString") as string,
+                                    DisplayIcon = k.GetValue("DisplayIcon") as string,
+                                    RegistryKey = hiveName + "\\" + path + "\\" + sub,
+                                    IsMsi = k.GetValue("WindowsInstaller") is int wi && wi == 1,
+                                    PerUser = perUser
+                                };
+                                // EstimatedSize is stored in kilobytes; widening to long before
+                                // multiplying avoids int overflow, e.g. 3,000,000 KB becomes
+                                // 3,072,000,000 bytes.
+                                if (k.GetValue("EstimatedSize") is int kb && kb > 0)
+                                    app.Size = kb * 1024L;
+                                // InstallDate is expected as yyyyMMdd, e.g. "20230115"; any other
+                                // format or a missing value leaves InstallDate unset.
+                                if (DateTime.TryParseExact(k.GetValue("InstallDate") as string, "yyyyMMdd", null,
+                                        System.Globalization.DateTimeStyles.None, out var d))
+                                    app.InstallDate = d;
+
+                                if (string.IsNullOrEmpty(app.InstallLocation))
+                                    app.InstallLocation = GuessLocation(app);
+                                apps.Add(app);
+                            }
                         }
+                        // uma entrada que não dá para abrir ou ler fica de fora; as outras do hive continuam
+                        catch { }
                     }
                 }
             }
@@ -140,8 +145,9 @@ namespace PCLimpo.Core
                 if (leaf == "bin" || leaf == "uninstall" || leaf == "uninst")
                     dir = Path.GetDirectoryName(dir);
                 // Installer caches under Package Cache or \Installer are not the program's own
-                // folder, so the next source is tried instead.
-                if (!string.IsNullOrEmpty(dir) &&
+                // folder, so the next source is tried instead; so is a parent that
+                // Protection.CanRemove rejects.
+                if (!string.IsNullOrEmpty(dir) && Protection.CanRemove(dir).Item1 &&
                     dir.IndexOf("Package Cache", StringComparison.OrdinalIgnoreCase) < 0 &&
                     dir.IndexOf(@"\Installer", StringComparison.OrdinalIgnoreCase) < 0)
                     return dir;

@@ -225,8 +225,8 @@ namespace PCLimpo.Core
             var hit = Rules().FirstOrDefault(r =>
                 string.Equals(path, r.Path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
                 (!r.Exact && path.StartsWith(r.Path.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase)));
-            if (hit.Path != null && hit.Level == AdviceLevel.Keep && hit.Path.Equals(Protection.Windows, StringComparison.OrdinalIgnoreCase))
-                return V(hit.Level, hit.Text, hit.Detail); // um cache dentro do Windows continua arquivo do Windows
+            if (hit.Path != null && hit.Level == AdviceLevel.Keep && (hit.Path + @"\").StartsWith(Protection.Windows + @"\", StringComparison.OrdinalIgnoreCase))
+                return V(hit.Level, hit.Text, hit.Detail); // um cache dentro do Windows (ou do WinSxS, do Installer) continua arquivo do Windows
 
             if (isDirectory && (name == "cache" || name == "caches" || name.EndsWith("cache")
                              || name == "temp" || name == "tmp" || name == "code cache" || name == "gpucache"))

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace PCLimpo.Core
@@ -63,7 +64,13 @@ namespace PCLimpo.Core
             // o instalador oficial roda com a janela dele e o Windows faz a pergunta de
             // administrador. Nao tem "sim" do PCLimpo por cima, de proposito.
             detalhe = "instalador oficial";
-            if (!Rodar(exe, "", 900)) return Resultado.NaoTerminou;
+            // o arquivo fica aberto só para leitura enquanto a assinatura é conferida e o
+            // instalador roda, para que ninguém o troque no meio
+            using (File.Open(exe, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                if (!Assinado(exe)) { detalhe = "o instalador baixado não tem uma assinatura válida"; return Resultado.Falhou; }
+                if (!Rodar(exe, "", 900)) return Resultado.NaoTerminou;
+            }
             try { File.Delete(exe); } catch { }
             if (!Conferir()) return Resultado.NaoTerminou;
             return Resultado.Instalado;
@@ -87,7 +94,7 @@ namespace PCLimpo.Core
                 var p = new ProcessStartInfo(programa, argumentos);
                 p.UseShellExecute = string.IsNullOrEmpty(argumentos);
                 p.CreateNoWindow = !string.IsNullOrEmpty(argumentos);
-                p.WindowStyle = ProcessWindowStyle.Hidden;
+                if (p.CreateNoWindow) p.WindowStyle = ProcessWindowStyle.Hidden;
                 using (var processo = Process.Start(p))
                 {
                     if (processo == null) return false;
@@ -112,6 +119,55 @@ namespace PCLimpo.Core
                 return arquivo.Exists && arquivo.Length > 200 * 1024 ? destino : null;
             }
             catch { return null; }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData, pSIPClientData;
+            public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData, pwszURLReference;
+            public uint dwProvFlags, dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WINTRUST_DATA data);
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: a assinatura Authenticode do arquivo, com a cadeia até
+        // uma raiz confiável do Windows
+        private static readonly Guid VerificarAssinatura = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        /// <summary>O arquivo tem uma assinatura digital válida e intacta, sem perguntar nada na tela.</summary>
+        private static bool Assinado(string arquivo)
+        {
+            var info = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = arquivo };
+            var ptr = Marshal.AllocHGlobal(Marshal.SizeOf(info));
+            Marshal.StructureToPtr(info, ptr, false);
+            try
+            {
+                // sem janela (WTD_UI_NONE), pelo arquivo (WTD_CHOICE_FILE), conferindo a revogação da cadeia
+                var dados = new WINTRUST_DATA { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = 2, fdwRevocationChecks = 1, dwUnionChoice = 1, pFile = ptr };
+                return WinVerifyTrust(new IntPtr(-1), VerificarAssinatura, ref dados) == 0;
+            }
+            catch { return false; }
+            finally
+            {
+                Marshal.DestroyStructure(ptr, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(ptr);
+            }
         }
     }
 }

@@ -70,6 +70,8 @@ namespace PCLimpo.Core
         private static readonly Dictionary<int, ProcessPriorityClass> Held = new Dictionary<int, ProcessPriorityClass>();
         // pid → nome amigável de quem está guardado (pode segurar mais de um processo, ex.: Edge)
         private static readonly Dictionary<int, string> HeldName = new Dictionary<int, string>();
+        // pid → início do processo guardado, para não mexer num outro que herde o mesmo pid
+        private static readonly Dictionary<int, DateTime> HeldStart = new Dictionary<int, DateTime>();
 
         // ----- processos que estão esquentando a máquina (lista para mostrar) -----
         public static List<HotApp> Top { get; private set; } = new List<HotApp>();
@@ -199,9 +201,10 @@ namespace PCLimpo.Core
                     using (Process p = Process.GetProcessById(pid))
                     {
                         if (NeverHold.Contains(p.ProcessName)) continue;
-                        // Saves the priority only on the first hold. A second Hold must not
-                        // overwrite the original with Idle.
-                        if (!Held.ContainsKey(pid)) Held[pid] = p.PriorityClass;
+                        // Saves the priority only on the first hold of this process. A second Hold
+                        // must not overwrite the original with Idle; a new process under a reused pid
+                        // is a first hold.
+                        if (!Held.ContainsKey(pid) || HeldStart[pid] != p.StartTime) { HeldStart[pid] = p.StartTime; Held[pid] = p.PriorityClass; }
                         p.PriorityClass = ProcessPriorityClass.Idle;
                         HeldName[pid] = app.Name;
                         held = true;
@@ -226,13 +229,14 @@ namespace PCLimpo.Core
                 {
                     using (Process p = Process.GetProcessById(kv.Key))
                     {
-                        p.PriorityClass = kv.Value;
+                        if (p.StartTime == HeldStart[kv.Key]) p.PriorityClass = kv.Value;
                     }
                 }
                 catch { /* o processo fechou enquanto estava guardado: nada a restaurar */ }
             }
             Held.Clear();
             HeldName.Clear();
+            HeldStart.Clear();
             _coolSince = null;
         }
     }

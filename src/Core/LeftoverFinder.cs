@@ -197,7 +197,7 @@ namespace PCLimpo.Core
                         if (terms.Names.Contains(key)) { Add(entry, isDir ? ItemKind.Folder : ItemKind.File, loc.Label, "Mesmo nome do app", Confidence.High); continue; }
                         // Bate por prefixo de ao menos 5 letras, e a sobra depois do nome reconhecido não
                         // pode passar de 12 caracteres (versão colada, etc.).
-                        if (terms.Names.Any(n2 => n2.Length >= 5 && key.StartsWith(n2)) && key.Length - terms.Names.Max(n2 => n2.Length) <= 12)
+                        if (terms.Names.Any(n2 => n2.Length >= 5 && key.StartsWith(n2) && key.Length - n2.Length <= 12))
                         { Add(entry, isDir ? ItemKind.Folder : ItemKind.File, loc.Label, "Nome parecido com o do app", Confidence.Medium); continue; }
                     }
                     // A folder named after the vendor is opened, so the app's own subfolder can be
@@ -207,8 +207,9 @@ namespace PCLimpo.Core
                         List<string> subs;
                         try { subs = Directory.EnumerateFileSystemEntries(entry).ToList(); } catch { continue; }
                         // isDir is always true at this point, so subfolders are compared by their
-                        // full name and files without their extension.
-                        var matching = subs.Where(ch => childNames.Contains(Normalize(isDir && Directory.Exists(ch) ? Path.GetFileName(ch) : Path.GetFileNameWithoutExtension(ch)))).ToList();
+                        // full name and files without their extension. Where only shortcuts count
+                        // (Start Menu, desktops), a file must be a .lnk.
+                        var matching = subs.Where(ch => (!shortcutsOnly || Directory.Exists(ch) || ch.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)) && childNames.Contains(Normalize(isDir && Directory.Exists(ch) ? Path.GetFileName(ch) : Path.GetFileNameWithoutExtension(ch)))).ToList();
                         foreach (var sub in matching)
                             Add(sub, Directory.Exists(sub) ? ItemKind.Folder : ItemKind.File, loc.Label + " › " + n, "Pasta do app dentro do fabricante", Confidence.High);
                         // The vendor folder is offered too, but only when every entry in it

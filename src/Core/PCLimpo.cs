@@ -120,7 +120,8 @@ namespace PCLimpo.Core
 			Dictionary<string, long> sizes = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 			foreach (FoundItem item in items)
 			{
-				if (item.Path.Contains("*"))
+				// A registry key may hold an asterisk in its name (HKCU\...\*\shellex); only files are patterns.
+				if (item.Kind != ItemKind.Registry && item.Path.Contains("*"))
 				{
 					// Without admin, wildcard patterns are handed to the elevated copy whole, not
 					// expanded here.
@@ -395,14 +396,15 @@ namespace PCLimpo.Core
 						CreateNoWindow = true,
 						UseShellExecute = false
 					};
+					bool exported;
 					using (Process p = Process.Start(psi))
 					{
-						// Waits at most 20 seconds. If the export is not done by then, the missing
-						// file below makes the removal fail instead of deleting without a backup.
-						p.WaitForExit(20000);
+						// Waits at most 20 seconds. If the export is not done by then, or reg.exe
+						// reports a failure, the removal fails instead of deleting without a backup.
+						exported = p.WaitForExit(20000) && p.ExitCode == 0;
 					}
-					// The key is deleted only after its export file exists.
-					if (!File.Exists(backup))
+					// The key is deleted only after its export finished and its file exists.
+					if (!exported || !File.Exists(backup))
 					{
 						result.Fail(key, "Não foi possível fazer o backup; nada foi apagado");
 						return;

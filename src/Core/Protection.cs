@@ -104,9 +104,10 @@ namespace PCLimpo.Core
             if (rawPath.Any(c => char.IsControl(c) || c == '"' || c == '|' || c == '<' || c == '>'))
                 return (false, "Nome com caracteres inválidos");
 
-            // UNC paths start with two backslashes and are refused here, before GetFullPath could
-            // turn them into something that passes the drive checks.
-            if (rawPath.StartsWith(@"\\"))
+            // UNC paths start with two backslashes (or forward slashes, which GetFullPath turns into
+            // backslashes) and are refused here, before GetFullPath could turn them into something
+            // that passes the drive checks.
+            if (rawPath.Replace('/', '\\').StartsWith(@"\\"))
                 return (false, "Caminhos de rede não são removidos");
 
             string path;
@@ -139,10 +140,10 @@ namespace PCLimpo.Core
             if (ForbiddenExact.Contains(path))
                 return (false, "Pasta do sistema");
 
-            // Prefixes ending in a backslash match only what is inside that folder; the others
+            // Prefixes ending in a backslash match that folder and what is inside it; the others
             // also match sibling names that share the start, e.g. "Boot" also covers
             // "C:\BootStuff".
-            if (ForbiddenPrefixes.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+            if (ForbiddenPrefixes.Any(p => (path + "\\").StartsWith(p, StringComparison.OrdinalIgnoreCase)))
                 return (false, "Área protegida do Windows");
 
             // Refuses the app folder, any folder that contains it, and any path containing the
@@ -208,13 +209,18 @@ namespace PCLimpo.Core
             if (AllowedUninstallRoots.Any(r => key.StartsWith(r, StringComparison.OrdinalIgnoreCase) && key.Length > r.Length))
                 return (true, null);
 
+            // Only the hives that Registries.Split opens (HKLM, HKLM32, HKCU) are handled, so
+            // HKCR, HKU and the long HKEY_ names are refused instead of missing the list below.
+            if (!Registries.Split(key, out _, out _, out _))
+                return (false, "Chave inválida");
+
             // Keys like "HKCU\Software" have one backslash and are refused as roots.
             if (key.Count(c => c == '\\') < 2)
                 return (false, "Chave raiz do registro");
 
             // Prefix match without a trailing separator, so "HKLM\SOFTWARE\MicrosoftX" is also
-            // refused.
-            if (ForbiddenRegistryPrefixes.Any(p => key.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+            // refused. HKLM32 is compared in its HKLM form.
+            if (ForbiddenRegistryPrefixes.Any(p => Registries.RegExePath(key).StartsWith(p, StringComparison.OrdinalIgnoreCase)))
                 return (false, "Chave protegida do Windows");
 
             if (key.IndexOf("PCLimpo", StringComparison.OrdinalIgnoreCase) >= 0)

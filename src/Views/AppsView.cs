@@ -218,8 +218,8 @@ namespace PCLimpo.Views
                 // the user left must not overwrite the lists of the current one.
                 if (gen != _generation) return; // o usuário já trocou de programa
                 _progress.Visibility = Visibility.Collapsed;
-                // A failed search shows as zero leftovers instead of an error, so the status line
-                // and totals still update.
+                // A failed search shows as zero leftovers, with the error in the status line, so
+                // the totals still update.
                 var found = t.IsFaulted ? new List<FoundItem>() : t.Result;
                 foreach (var item in found)
                 {
@@ -234,6 +234,7 @@ namespace PCLimpo.Views
                 _status.Text = string.IsNullOrEmpty(app.UninstallString)
                     ? T("{0} resíduo(s). Sem desinstalador oficial: a pasta e os resíduos vão para a Lixeira.", countable)
                     : T("{0} resíduo(s) encontrados. Primeiro roda o desinstalador oficial, depois limpa o que sobrar. Itens de confiança baixa vêm desmarcados.", countable);
+                if (t.IsFaulted) _status.Text = T("Algo deu errado") + ": " + t.Exception.GetBaseException().Message;
                 UpdateTotals();
 
                 // calcula tamanhos aos poucos, sem travar

@@ -424,6 +424,7 @@ namespace PCLimpo.Views
             while (DateTime.Now < end && procs.Any(p => { try { return !p.HasExited; } catch { return false; } })) Thread.Sleep(300);
             // Anything still alive after the wait is killed.
             foreach (var p in procs) { try { if (!p.HasExited) p.Kill(); } catch { } }
+            foreach (var p in procs) p.Dispose();
             // Short pause so the OS can release file handles of the closed processes before
             // removal begins.
             Thread.Sleep(800);

@@ -390,7 +390,8 @@ namespace PCLimpo.Views
             // the busy state here, so only the progress bar signals the work.
             Task.Run(() => DiskScanner.Scan(n.Path, 1024 * 1024)).ContinueWith(t =>
             {
-                _progress.Visibility = Visibility.Collapsed;
+                // A new analysis started meanwhile owns the progress bar, so it is left alone.
+                if (gen == _generation) _progress.Visibility = Visibility.Collapsed;
                 var fresh = t.IsFaulted ? null : t.Result;
                 if (gen != _generation || fresh == null) return;
                 // The new children are grafted onto the existing node and re-parented, so that

@@ -324,9 +324,8 @@ public class MemoryView : DockPanel
                 "O programa pode estar esperando você salvar algo. Veja se ele mostrou alguma pergunta. Forçar o fechamento fecha na hora e perde o que não foi salvo.",
                 ["Esperar", "Forçar fechamento"], 1, -1) != 1)
             return;
-        // Any reason returned by Kill is ignored here, so a blocked force close shows no message
-        // and only the list refresh follows.
-        Kill(c);
+        // A blocked force close shows Kill's reason before the list refresh.
+        if (Kill(c) is { } reason) Dialog.Show(Window.GetWindow(this), Localization.T("Não dá para fechar {0}", c.Name), reason);
         RefreshList();
     }
 

@@ -138,14 +138,14 @@ namespace PCLimpo.Views
             _ = Task.Run(() => LeftoverFinder.Orphans(AppCatalog.Scan()))
                 .ContinueWith(t =>
                 {
-                    // A failed search is shown as an empty result rather than an error, so the
-                    // user sees the "nothing found" message.
+                    // A failed search is shown as an empty list with the error in the status line,
+                    // never as "nothing found".
                     var list = t.IsFaulted ? new List<FoundItem>() : t.Result;
                     // The status line splits the count into folders and registry keys; every item
                     // that is not a registry key is counted as a folder.
                     int keys = list.Count(i => i.Kind == ItemKind.Registry);
                     Finish(list,
-                           "Nenhum resíduo órfão encontrado. 🎉",
+                           t.IsFaulted ? Loc.T("Algo deu errado") + ": " + t.Exception.GetBaseException().Message : "Nenhum resíduo órfão encontrado. 🎉",
                            Loc.T("{0} pastas e {1} chaves do registro que parecem órfãs. Em \"Ver registro\" você vê o que tem em cada chave e escolhe o que apagar.", list.Count - keys, keys));
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -164,7 +164,7 @@ namespace PCLimpo.Views
             _ = Task.Run(() => LeftoverFinder.Search(term))
                 .ContinueWith(t => Finish(
                     t.IsFaulted ? new List<FoundItem>() : t.Result,
-                    Loc.T("Nada encontrado para \"{0}\".", term),
+                    t.IsFaulted ? Loc.T("Algo deu errado") + ": " + t.Exception.GetBaseException().Message : Loc.T("Nada encontrado para \"{0}\".", term),
                     Loc.T("{0} item(ns) relacionados a \"{1}\".", t.IsFaulted ? 0 : t.Result.Count, term)),
                     TaskScheduler.FromCurrentSynchronizationContext());
         }
