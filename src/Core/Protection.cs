@@ -220,7 +220,8 @@ namespace PCLimpo.Core
 
             // Prefix match without a trailing separator, so "HKLM\SOFTWARE\MicrosoftX" is also
             // refused. HKLM32 is compared in its HKLM form.
-            if (ForbiddenRegistryPrefixes.Any(p => Registries.RegExePath(key).StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+            var regExeForm = Registries.RegExePath(key);
+            if (ForbiddenRegistryPrefixes.Any(p => regExeForm.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
                 return (false, "Chave protegida do Windows");
 
             if (key.IndexOf("PCLimpo", StringComparison.OrdinalIgnoreCase) >= 0)
