@@ -11,7 +11,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using PCLimpo.Core;
 
 namespace PCLimpo.Core
 {
@@ -49,13 +48,13 @@ namespace PCLimpo.Core
 		{
 			// Indexes FailedReasons by position, so Failed and FailedReasons must stay the same
 			// length. Fail keeps them in step.
-			return Failed.Take(max).Select((string p, int i) => "• " + Path.GetFileName(p.TrimEnd(new char[1] { '\\' })) + " — " + Localization.T(FailedReasons[i]));
+			return Failed.Take(max).Select((p, i) => "• " + Path.GetFileName(p.TrimEnd('\\')) + " — " + Localization.T(FailedReasons[i]));
 		}
 	}
 
 	public static class Remover
 	{
-		private static readonly string[] ElevatedRoots = new string[5]
+		private static readonly string[] ElevatedRoots = new[]
 		{
 			Protection.ProgramFiles + "\\",
 			Protection.ProgramFilesX86 + "\\",
@@ -83,7 +82,7 @@ namespace PCLimpo.Core
 			{
 				return false;
 			}
-			return !CanWrite(Path.GetDirectoryName(path.TrimEnd(new char[1] { '\\' })));
+			return !CanWrite(Path.GetDirectoryName(path.TrimEnd('\\')));
 		}
 
 		private static bool CanWrite(string dir)
@@ -164,24 +163,22 @@ namespace PCLimpo.Core
 			// Drops queued paths that no longer exist or already failed here, so the elevated copy
 			// only gets real leftovers. Wildcard patterns are kept because they cannot be checked
 			// for existence before expansion.
-			req.Files = req.Files.Where((string p) => (p.Contains("*") || Exists(p)) && !res.Failed.Contains(p)).ToList();
+			req.Files = req.Files.Where(p => (p.Contains("*") || Exists(p)) && !res.Failed.Contains(p)).ToList();
 			if (req.Files.Count + req.Registry.Count <= 0)
 			{
 				return res;
 			}
-			RemovalResult worker = ((elevate != null) ? elevate(req) : null);
+			RemovalResult worker = elevate?.Invoke(req);
 			// Null means elevation was refused or no result file could be read. Every queued item
 			// is then marked failed.
 			if (worker == null)
 			{
 				res.AdminCancelled = true;
+				foreach (string path in req.Files.Concat(req.Registry))
 				{
-					foreach (string p2 in req.Files.Concat(req.Registry))
-					{
-						res.Fail(p2, "Administrador não autorizado");
-					}
-					return res;
+					res.Fail(path, "Administrador não autorizado");
 				}
+				return res;
 			}
 			res.Removed.AddRange(worker.Removed);
 			for (int i = 0; i < worker.Failed.Count; i++)
@@ -191,7 +188,7 @@ namespace PCLimpo.Core
 			// The elevated copy counts bytes only for wildcard children, since it recycles plain
 			// paths with size 0. Plain paths get their sizes from the map filled in this process,
 			// so nothing is counted twice.
-			res.Bytes += worker.Bytes + worker.Removed.Sum((string p) => sizes.TryGetValue(p, out var v) ? v : 0L);
+			res.Bytes += worker.Bytes + worker.Removed.Sum(p => sizes.TryGetValue(p, out var v) ? v : 0L);
 			return res;
 		}
 
@@ -219,12 +216,9 @@ namespace PCLimpo.Core
 				return false;
 			}
 			string cp = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) + "\\";
-			if (!ElevatedRoots.Any((string r) => full.StartsWith(r, StringComparison.OrdinalIgnoreCase)))
-			{
-				// The public desktop is allowed in addition to the listed roots.
-				return full.StartsWith(cp, StringComparison.OrdinalIgnoreCase);
-			}
-			return true;
+			// The public desktop is allowed in addition to the listed roots.
+			return ElevatedRoots.Any(r => full.StartsWith(r, StringComparison.OrdinalIgnoreCase))
+				|| full.StartsWith(cp, StringComparison.OrdinalIgnoreCase);
 		}
 
 		public static RemovalResult PerformRequest(RemovalRequest req, string requestFile, string expectedHash)
@@ -294,11 +288,7 @@ namespace PCLimpo.Core
 
 		private static bool Exists(string p)
 		{
-			if (!File.Exists(p))
-			{
-				return Directory.Exists(p);
-			}
-			return true;
+			return File.Exists(p) || Directory.Exists(p);
 		}
 
 		private static bool RecycleFile(string path, RemovalResult result, long size)
@@ -333,7 +323,7 @@ namespace PCLimpo.Core
 			Native.SHFILEOPSTRUCT op = new Native.SHFILEOPSTRUCT
 			{
 				wFunc = 3u,
-				pFrom = path.TrimEnd(new char[1] { '\\' }) + "\0\0",
+				pFrom = path.TrimEnd('\\') + "\0\0",
 				fFlags = 17492
 			};
 			// Success also requires the path to be gone afterwards, not just a zero return.
@@ -358,7 +348,7 @@ namespace PCLimpo.Core
 		{
 			// Invalid file-name characters become underscores, e.g. HKCU\Software\X becomes
 			// HKCU_Software_X.reg.
-			return new string(key.Select((char c) => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()) + ".reg";
+			return new string(key.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()) + ".reg";
 		}
 
 		private static void RemoveRegistry(string key, RemovalResult result, string backupDir = null)
@@ -378,8 +368,7 @@ namespace PCLimpo.Core
 			}
 			try
 			{
-				RegistryKey baseKey = RegistryKey.OpenBaseKey((hive == Microsoft.Win32.Registry.LocalMachine) ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view);
-				using (baseKey)
+				using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive == Registry.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view))
 				{
 					using (RegistryKey test = baseKey.OpenSubKey(sub))
 					{
@@ -417,9 +406,9 @@ namespace PCLimpo.Core
 			{
 				result.Fail(key, "Sem permissão");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				result.Fail(key, ex2.Message);
+				result.Fail(key, ex.Message);
 			}
 		}
 
@@ -498,7 +487,7 @@ namespace PCLimpo.Core
 				}
 				if (path.Contains("*"))
 				{
-					return CacheCleaner.ExpandPending(path).Sum((string p) => SizeOf(p));
+					return CacheCleaner.ExpandPending(path).Sum(p => SizeOf(p));
 				}
 				if (File.Exists(path))
 				{
@@ -572,20 +561,20 @@ namespace PCLimpo.Core
 			}
 			if (head == "HKLM")
 			{
-				root = Microsoft.Win32.Registry.LocalMachine;
+				root = Registry.LocalMachine;
 			}
 			else if (head == "HKLM32")
 			{
-				root = Microsoft.Win32.Registry.LocalMachine;
+				root = Registry.LocalMachine;
 				view = RegistryView.Registry32;
 			}
 			else
 			{
-				if (!(head == "HKCU"))
+				if (head != "HKCU")
 				{
 					return false;
 				}
-				root = Microsoft.Win32.Registry.CurrentUser;
+				root = Registry.CurrentUser;
 			}
 			// A bare hive with nothing after the backslash is rejected.
 			return !string.IsNullOrEmpty(sub);
@@ -607,8 +596,7 @@ namespace PCLimpo.Core
 			}
 			try
 			{
-				RegistryKey bk = RegistryKey.OpenBaseKey((root == Microsoft.Win32.Registry.LocalMachine) ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view);
-				using (bk)
+				using (RegistryKey bk = RegistryKey.OpenBaseKey(root == Registry.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view))
 				{
 					using (RegistryKey test = bk.OpenSubKey(sub))
 					{
