@@ -138,7 +138,7 @@ namespace PCLimpo.Core
                 if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) continue;
                 // Folders that Protection.CanRemove rejects are never offered as the program
                 // location.
-                if (!Protection.CanRemove(dir).Item1) continue;
+                if (!Protection.CanRemove(dir).Ok) continue;
                 var leaf = Path.GetFileName(dir).ToLowerInvariant();
                 // Uninstallers often sit in a bin or uninstall subfolder, so the parent is taken
                 // as the program folder.
@@ -147,7 +147,7 @@ namespace PCLimpo.Core
                 // Installer caches under Package Cache or \Installer are not the program's own
                 // folder, so the next source is tried instead; so is a parent that
                 // Protection.CanRemove rejects.
-                if (!string.IsNullOrEmpty(dir) && Protection.CanRemove(dir).Item1 &&
+                if (!string.IsNullOrEmpty(dir) && Protection.CanRemove(dir).Ok &&
                     dir.IndexOf("Package Cache", StringComparison.OrdinalIgnoreCase) < 0 &&
                     dir.IndexOf(@"\Installer", StringComparison.OrdinalIgnoreCase) < 0)
                     return dir;

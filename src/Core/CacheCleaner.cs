@@ -220,24 +220,24 @@ namespace PCLimpo.Core
                     // A trailing backslash means "the entries directly inside this folder", not
                     // the folder itself. Only those entries go in, and only when they are at least
                     // 24 hours old, so files a running program just made are left alone.
-                    bool asterisk = raw.EndsWith("\\");
-                    string cleaned = Expand(asterisk ? raw.TrimEnd('\\') : raw);
+                    bool contentsOnly = raw.EndsWith("\\");
+                    string cleaned = Expand(contentsOnly ? raw.TrimEnd('\\') : raw);
                     // Without admin rights, a folder that cannot be listed is not scanned.
                     // Appending "\x" makes GetDirectoryName return the folder itself. For example,
                     // "C:\Windows\Temp" becomes "C:\Windows\Temp\x", whose directory is
                     // "C:\Windows\Temp". For "...\Prefetch\*.pf" it returns the Prefetch folder.
-                    if (t.AdminOnly && !SystemInfo.IsAdmin && !CanList(Path.GetDirectoryName(asterisk ? cleaned + "\\x" : cleaned)))
+                    if (t.AdminOnly && !SystemInfo.IsAdmin && !CanList(Path.GetDirectoryName(contentsOnly ? cleaned + "\\x" : cleaned)))
                     {
                         // A folder that exists but cannot be read is kept as one pattern entry,
                         // such as "C:\Windows\Temp\*", for ExpandPending to expand later with
                         // rights. A folder that does not exist adds nothing.
-                        if (Directory.Exists(Path.GetDirectoryName(asterisk ? cleaned + "\\x" : cleaned)))
-                            skipped.Add(asterisk ? cleaned + "\\*" : cleaned);
+                        if (Directory.Exists(Path.GetDirectoryName(contentsOnly ? cleaned + "\\x" : cleaned)))
+                            skipped.Add(contentsOnly ? cleaned + "\\*" : cleaned);
                         continue;
                     }
                     foreach (string found in Glob(cleaned))
                     {
-                        if (!asterisk) { paths.Add(found); continue; }
+                        if (!contentsOnly) { paths.Add(found); continue; }
                         if (!Directory.Exists(found)) continue;
                         try
                         {
@@ -253,7 +253,7 @@ namespace PCLimpo.Core
 
                 // Duplicates and nested paths are removed first, then Protection drops anything it
                 // refuses. Only the paths that are left become items.
-                var items = Unique(paths).Where(p => Protection.CanRemove(p).Item1).Select(p => Item(p, t.Name)).ToList();
+                var items = Unique(paths).Where(p => Protection.CanRemove(p).Ok).Select(p => Item(p, t.Name)).ToList();
                 // Pattern entries skip Unique and Protection here because they are not real paths
                 // yet. ExpandPending applies Protection to each path once it expands the pattern.
                 items.AddRange(skipped.Select(p => new FoundItem { Path = p, Kind = ItemKind.File, Location = Path.GetDirectoryName(p), Reason = t.Name, Confidence = Confidence.High, Selected = true }));
@@ -323,7 +323,7 @@ namespace PCLimpo.Core
                         // is excluded and entries must be at least 24 hours old.
                         if ((DateTime.Now - (Directory.Exists(path) ? Directory.GetLastWriteTime(path) : File.GetLastWriteTime(path))).TotalHours < 24) continue;
                     }
-                    if (Protection.CanRemove(path).Item1) results.Add(path);
+                    if (Protection.CanRemove(path).Ok) results.Add(path);
                     // At most 5000 paths are returned per pattern.
                     if (results.Count >= 5000) break;
                 }

@@ -197,7 +197,7 @@ namespace PCLimpo.Core
                         if (terms.Names.Contains(key)) { Add(entry, isDir ? ItemKind.Folder : ItemKind.File, loc.Label, "Mesmo nome do app", Confidence.High); continue; }
                         // Bate por prefixo de ao menos 5 letras, e a sobra depois do nome reconhecido não
                         // pode passar de 12 caracteres (versão colada, etc.).
-                        if (terms.Names.Any(n2 => n2.Length >= 5 && key.StartsWith(n2) && key.Length - n2.Length <= 12))
+                        if (terms.Names.Any(name => name.Length >= 5 && key.StartsWith(name) && key.Length - name.Length <= 12))
                         { Add(entry, isDir ? ItemKind.Folder : ItemKind.File, loc.Label, "Nome parecido com o do app", Confidence.Medium); continue; }
                     }
                     // A folder named after the vendor is opened, so the app's own subfolder can be

@@ -17,7 +17,7 @@ namespace PCLimpo.Views;
 public class MemoryView : DockPanel
 {
     // Em uso = mesma conta do Gerenciador de Tarefas.
-    static readonly (string, Func<SolidColorBrush>, string)[] Segments =
+    static readonly (string Name, Func<SolidColorBrush> Brush, string Tip)[] Segments =
     [
         ("Em uso", () => Theme.Accent, "Memória usada por apps, processos e pelo Windows."),
         ("Modificada", () => Theme.Orange, "Dados que precisam ser gravados no disco antes de liberar a memória."),
@@ -77,11 +77,11 @@ public class MemoryView : DockPanel
         var legend = new WrapPanel();
         for (var i = 0; i < Segments.Length; i++)
         {
-            var dot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Segments[i].Item2(), Margin = new(0, 0, 6, 0) };
+            var dot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Segments[i].Brush(), Margin = new(0, 0, 6, 0) };
             _legendValues[i] = Ui.Label("—", 12, FontWeights.SemiBold, brush: "TextBrush");
-            var item = Ui.H(dot, Ui.V(Ui.Label(Segments[i].Item1, 11, brush: "TextSecondaryBrush"), _legendValues[i]));
+            var item = Ui.H(dot, Ui.V(Ui.Label(Segments[i].Name, 11, brush: "TextSecondaryBrush"), _legendValues[i]));
             item.Margin = new(0, 0, 22, 0);
-            item.ToolTip = Localization.T(Segments[i].Item3);
+            item.ToolTip = Localization.T(Segments[i].Tip);
             legend.Children.Add(item);
         }
 

@@ -150,7 +150,7 @@ namespace PCLimpo.Views
                     if (item.Size == null)
                         item.Size = peek.Bytes;
 
-                    var facts2 = new List<string>
+                    var factList = new List<string>
                     {
                         peek.TotalValues == 1 ? Loc.T("1 valor") : Loc.T("{0} valores", peek.TotalValues),
                         peek.TotalKeys == 1 ? Loc.T("1 subchave") : Loc.T("{0} subchaves", peek.TotalKeys),
@@ -158,8 +158,8 @@ namespace PCLimpo.Views
                     };
                     // The date uses the short date pattern of the current culture.
                     if (peek.LastWrite != null)
-                        facts2.Add(Loc.T("alterada em {0}", peek.LastWrite.Value.ToString("d")));
-                    facts.Text = string.Join(" · ", facts2);
+                        factList.Add(Loc.T("alterada em {0}", peek.LastWrite.Value.ToString("d")));
+                    facts.Text = string.Join(" · ", factList);
                     content.Text = peek.Lines.Count == 0 ? Loc.T("(chave vazia)") : string.Join("\n", peek.Lines);
 
                     // This lock hint is shown only after a successful read, so missing keys do not
@@ -170,11 +170,11 @@ namespace PCLimpo.Views
 
             var texts = Ui.V(name, path, Ui.M(info, 0, 2, 0, 0), Ui.M(facts, 0, 2, 0, 0), toggle, contentBox);
 
-            var content2 = new DockPanel();
+            var layout = new DockPanel();
             DockPanel.SetDock(box, Dock.Left);
-            content2.Children.Add(box);
-            content2.Children.Add(texts);
-            var card = Ui.Card(content2, new Thickness(12, 10, 12, 10));
+            layout.Children.Add(box);
+            layout.Children.Add(texts);
+            var card = Ui.Card(layout, new Thickness(12, 10, 12, 10));
             card.Margin = new Thickness(0, 0, 0, 8);
             return card;
         }
