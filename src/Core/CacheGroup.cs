@@ -95,7 +95,7 @@ namespace PCLimpo.Core
         /// Computed once on first read and cached; with no IconSource and no Items, the lookup runs
         /// on an empty path.
         /// </summary>
-        public ImageSource Icon { get { return _icon ?? (_icon = IconSource != null ? Icons.FromExe(IconSource) : Icons.ForPath(System.Linq.Enumerable.FirstOrDefault(Items)?.Path ?? "", ItemKind.Folder)); } }
+        public ImageSource Icon { get { return _icon ?? (_icon = IconSource != null ? Icons.FromExe(IconSource) : Icons.ForPath(Items.FirstOrDefault()?.Path ?? "", ItemKind.Folder)); } }
 
         public List<FoundItem> Items { get; set; } = new List<FoundItem>();
         public List<FoundItem> CookieItems { get; set; } = new List<FoundItem>();

@@ -28,10 +28,10 @@ namespace PCLimpo.Core
         {
             try
             {
-                var apps = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData)
+                var apps = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
                     + @"\Microsoft\WindowsApps\winget.exe";
                 if (File.Exists(apps)) return apps;
-                var windowsApps = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\WindowsApps";
+                var windowsApps = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\WindowsApps";
                 if (Directory.Exists(windowsApps))
                 {
                     var winget = (from d in Directory.GetDirectories(windowsApps, "Microsoft.DesktopAppInstaller_*")
@@ -54,7 +54,7 @@ namespace PCLimpo.Core
             {
                 // silencioso: aceita os acordos dos pacotes por estes flags, nao por pergunta.
                 detalhe = "winget";
-                if (Rodar(win, "install -e --id namazso.PawnIO --accept-package-agreements --accept-source-agreements --disable-interactivity", 300)
+                if (Rodar(win, "install -e --id " + PacoteNoWinget + " --accept-package-agreements --accept-source-agreements --disable-interactivity", 300)
                     && Conferir()) return Resultado.Instalado;
             }
 

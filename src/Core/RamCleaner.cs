@@ -64,8 +64,7 @@ namespace PCLimpo.Core
 
         private static bool Command(int command)
         {
-            int c = command;
-            return NtSetSystemInformation(SystemMemoryListInformation, ref c, sizeof(int)) == 0;
+            return NtSetSystemInformation(SystemMemoryListInformation, ref command, sizeof(int)) == 0;
         }
 
         /// <summary>Roda já elevado. 0 = feito, 1 = o Windows recusou, 5 = sem permissão.</summary>

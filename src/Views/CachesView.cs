@@ -389,7 +389,7 @@ namespace PCLimpo.Views
             bool cookiesCleaned = selected.Any(g => g.IncludeCookies && g.HasCookies);
             // Items needing admin rights are handed to an elevated helper; if the user refuses,
             // the result reports AdminCancelled instead of listing each failure.
-            var result = await Task.Run(() => Remover.Perform(items, req => Remover.RunElevated(req)));
+            var result = await Task.Run(() => Remover.Perform(items, Remover.RunElevated));
 
             SetBusy(false);
             // The rescan runs after SetBusy(false) because Scan returns early while busy; the
@@ -433,7 +433,7 @@ namespace PCLimpo.Views
         private class RunningBrush : IValueConverter
         {
             public object Convert(object value, Type t, object p, CultureInfo c)
-            { return value is bool b && b ? Theme.Orange : (object)Theme.TextSecondary; }
+            { return value is bool b && b ? Theme.Orange : Theme.TextSecondary; }
             public object ConvertBack(object value, Type t, object p, CultureInfo c) { return Binding.DoNothing; }
         }
     }
