@@ -323,7 +323,7 @@ namespace PCLimpo.Views
 
             SetBusy(true, T(hasUninstaller ? "Aguardando o desinstalador oficial…" : "Movendo para a Lixeira…"));
 
-            // 3) executa o desinstalador e espera terminar
+            // executa o desinstalador e espera terminar
             if (hasUninstaller)
             {
                 // A false result means the user chose Cancel, either when the uninstaller could
@@ -331,7 +331,7 @@ namespace PCLimpo.Views
                 var cancelled = !await RunUninstaller(app, window);
                 if (cancelled) { SetBusy(false, T("Desinstalação cancelada.")); return; }
 
-                // 4) recalcula o que sobrou de verdade
+                // recalcula o que sobrou de verdade
                 _status.Text = T("Procurando o que sobrou…");
                 // After the uninstaller, the search runs again and only items that were ticked
                 // before and still exist are kept. Paths are compared case-insensitively, as
@@ -343,7 +343,7 @@ namespace PCLimpo.Views
                 foreach (var item in items) item.Size = Remover.SizeOf(item.Path);
             }
 
-            // 5) Lixeira, com uma única janela de permissão
+            // Lixeira, com uma única janela de permissão
             _status.Text = T("Movendo resíduos para a Lixeira…");
             var result = await Task.Run(() => Remover.Perform(items, Remover.RunElevated));
             SetBusy(false, "");
